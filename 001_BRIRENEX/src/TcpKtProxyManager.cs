@@ -258,12 +258,12 @@ public class TcpKtProxyManager
 
                 Log.Info("TCP KT Proxy", $"TCP Tunnel established: Client {remoteEp} -> Adapter {key.LocalAdapterIp}:{key.LocalPort} -> Target {target.TargetHost}:{currentPort}");
 
-                // Port 443 registers as MControl, every other port as ktAdd; the finally block
+                // Port 443 sets tunnel443, every other port sets tunnel; the finally block
                 // unregisters the same way with false.
                 if (key.LocalPort == 443)
-                    ProxyCtList.ConnectKon(target.TargetHost, remoteEp.Address.ToString(), key.LocalAdapterIp.ToString(), MControl: true);
+                    ProxyCtList.ConnectKon(target.TargetHost, remoteEp.Address.ToString(), key.LocalAdapterIp.ToString(), tunnel443: true);
                 else
-                    ProxyCtList.ConnectKon(target.TargetHost, remoteEp.Address.ToString(), key.LocalAdapterIp.ToString(), ktAdd: true);
+                    ProxyCtList.ConnectKon(target.TargetHost, remoteEp.Address.ToString(), key.LocalAdapterIp.ToString(), tunnel: true);
 
                 NotifyStateChanged();
 
@@ -308,9 +308,9 @@ public class TcpKtProxyManager
             {
                 Log.Info("TCP KT Proxy", $"TCP Tunnel detached for Adapter {key.LocalAdapterIp}:{key.LocalPort} -> Target {target.TargetHost}:{currentPort}");
                 if (key.LocalPort == 443)
-                    ProxyCtList.ConnectKon(target.TargetHost, remoteEp.Address.ToString(), key.LocalAdapterIp.ToString(), MControl: false);
+                    ProxyCtList.ConnectKon(target.TargetHost, remoteEp.Address.ToString(), key.LocalAdapterIp.ToString(), tunnel443: false);
                 else
-                    ProxyCtList.ConnectKon(target.TargetHost, remoteEp.Address.ToString(), key.LocalAdapterIp.ToString(), ktAdd: false);
+                    ProxyCtList.ConnectKon(target.TargetHost, remoteEp.Address.ToString(), key.LocalAdapterIp.ToString(), tunnel: false);
 
                 NotifyStateChanged();
             }

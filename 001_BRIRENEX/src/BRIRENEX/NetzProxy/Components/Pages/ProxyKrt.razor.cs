@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
 using NetzProxy;
 using System.Net;
+using BRIRENEX.APP.Models;
 using BRIRENEX.APP.Services;
 using BRIRENEX.NetzProxy.Services;
 
@@ -11,6 +12,7 @@ using BRIRENEX.NetzProxy.Services;
 namespace BRIRENEX.NetzProxy.Components.Pages
 {
     [Route("/ProxyKrt")]
+    [Route("/")]
     public class ProxyKrt : ComponentBase
     {
 
