@@ -78,7 +78,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
         state = self.server.state
         if self.path == "/api/login":
             login = self.body() or {}
-            if state.users.get(login.get("user")) != login.get("password"):
+            if login.get("user") not in state.users or state.users[login["user"]] != login.get("password"):
                 return self.reply(401, {"error": "Benutzer oder Passwort falsch"})
             token = secrets.token_hex(16)
             state.tokens.add(token)

@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
 using BRIRENEX.NetzProxy.Views;
 
 namespace BRIRENEX.NetzProxy.Installer;
@@ -50,7 +52,7 @@ public class BrirenexApi
             if (_token != null)
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _token);
             if (body != null)
-                request.Content = JsonContent.Create(body);
+                request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
 
             using var response = await _httpClient.SendAsync(request);
             if (response.StatusCode == HttpStatusCode.Unauthorized)
@@ -63,7 +65,7 @@ public class BrirenexApi
         {
             return ($"Der BRIRENEX unter {_url} ist nicht erreichbar: {ex.Message}", default);
         }
-        catch (Exception ex) when (ex is InvalidOperationException or UriFormatException or TaskCanceledException or System.Text.Json.JsonException)
+        catch (Exception ex) when (ex is InvalidOperationException or UriFormatException or TaskCanceledException or JsonException)
         {
             return ($"Die Anfrage an den BRIRENEX unter {_url} ist fehlgeschlagen: {ex.Message}", default);
         }
