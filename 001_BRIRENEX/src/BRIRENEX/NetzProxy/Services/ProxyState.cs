@@ -102,7 +102,7 @@ public static class ProxyState
             else
                 _udpKtProxyManager.AddRoute(proxy.adapterIpAddress!, proxy.adapterPort, platformIp, kt.Ct.ipAddress, _sicctPort, proxy.konIpAddress);
         }
-        catch (FormatException ex)
+        catch (Exception ex) when (ex is FormatException or ArgumentException)
         {
             Log.Error("TCP KT Proxy", $"Route für Kartenterminal {kt.Ct.sicctTerminalname} ({kt.Ct.ipAddress}) nicht angelegt: {ex.Message}");
         }
@@ -200,7 +200,7 @@ public static class ProxyState
         {
             _tcpKnProxyManager.AddRoute(proxy.adapterIpAddress!, kn.Cn.ipAddress, kn.Cn.ipPorts.ToArray(), proxy.brirenexIpAddress);
         }
-        catch (FormatException ex)
+        catch (Exception ex) when (ex is FormatException or ArgumentException)
         {
             Log.Error("TCP Kon Proxy", $"Route für Konnektor {kn.Cn.ipAddress} nicht angelegt: {ex.Message}");
         }

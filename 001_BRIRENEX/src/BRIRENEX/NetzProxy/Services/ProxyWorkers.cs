@@ -36,6 +36,8 @@ public class TcpKnProxyWorker(TcpKnProxyManager manager) : ProxyManagerWorker(ma
 /// <summary>
 /// Verbindet ProxyState beim Start mit den Managern und routet die gespeicherten, aktivierten
 /// Kartenterminal-Zuordnungen wieder. Läuft nach den Proxy-Workern, die dann schon gestartet sind.
+/// Verbunden wird schon im Konstruktor: der Host erzeugt alle Worker, bevor er den ersten startet,
+/// so findet auch der erste Ping des NetworkMonitorWorker die Manager vor.
 /// </summary>
 public class WorkerControlWorker : IHostedService
 {
