@@ -118,14 +118,15 @@ public static class WireGuardManager
 
         // Adresse und MTU: von der Schnittstelle des Tunnels, sonst aus der lesbaren Konfiguration
         var adapter = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n => n.Name == name);
+        var plainConfiguration = Path.Combine(ConfigurationFolder, name + ".conf");
         if (adapter != null)
         {
             status.address = string.Join(", ", adapter.GetIPProperties().UnicastAddresses.Select(u => $"{u.Address}/{u.PrefixLength}"));
             status.mtu = adapter.GetIPProperties().GetIPv4Properties()?.Mtu;
         }
-        else if (File.Exists(Path.Combine(ConfigurationFolder, name + ".conf")))
+        else if (File.Exists(plainConfiguration))
         {
-            var details = WireGuardConfigParser.ParseSingle(File.ReadAllText(Path.Combine(ConfigurationFolder, name + ".conf")));
+            var details = WireGuardConfigParser.ParseSingle(File.ReadAllText(plainConfiguration));
             status.address = details.Address;
             status.mtu = details.MTU;
         }
