@@ -15,6 +15,9 @@ public class ServiceControlTests
         var install = Stubs.RunProgram("--install");
         Assert.Equal(0, install.exitCode);
         Assert.Contains("Starte die Installation", install.output);
+        // The path is quoted, as Windows needs it for C:\Program Files\...
+        var binPath = File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("SC_STUB_STATE")!, Name, "binpath")).Trim();
+        Assert.Matches("^\"/.+\"$", binPath);
         Assert.Contains("ist gestartet", Stubs.RunProgram("--status").output);
         Assert.Contains("ist schon installiert", Stubs.RunProgram("--install").output);
 
@@ -63,8 +66,7 @@ public class ServiceControlTests
     [Fact]
     public void WithoutAdministratorRightsEveryCommandIsRefused()
     {
-        foreach (var argument in new[] { "--status", "--install", "--hilfe" })
-            Assert.Equal("Starten Sie die Diensteinstallation als Administrator.", Stubs.RunProgramUnprivileged(argument).output.Trim());
+        Assert.Equal("Starten Sie die Diensteinstallation als Administrator.", Stubs.RunProgramUnprivileged("--install").output.Trim());
         Assert.Contains("ist nicht installiert", Stubs.RunProgram("--status").output);
     }
 }

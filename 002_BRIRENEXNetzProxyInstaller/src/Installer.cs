@@ -139,13 +139,14 @@ namespace BRIRENEX.NetzProxy.Installer
                         {
                             string destinationPath = Path.Combine(targetDirectory, entry.FullName);
                             // Directory entries have an empty Name and become folders. File
-                            // entries replace any existing file.
+                            // entries get their folder first and replace any existing file.
                             if (string.IsNullOrEmpty(entry.Name))
                             {
                                 Directory.CreateDirectory(destinationPath);
                             }
                             else
                             {
+                                Directory.CreateDirectory(Path.GetDirectoryName(destinationPath));
                                 entry.ExtractToFile(destinationPath, overwrite: true);
                             }
                         }

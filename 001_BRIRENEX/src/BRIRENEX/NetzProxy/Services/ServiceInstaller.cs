@@ -24,11 +24,12 @@ public static class ServiceInstaller
     }
 
     /// <summary>
-    /// Registriert dieses Programm als automatisch startenden Dienst und startet ihn.
+    /// Registriert dieses Programm als automatisch startenden Dienst und startet ihn. Der Pfad
+    /// steht in Anführungszeichen, da er Leerzeichen enthalten kann (C:\Program Files\...).
     /// </summary>
     public static void InstallAndStartSelf()
     {
-        Run("create", _serviceName, "binPath=", Environment.ProcessPath!, "start=", "auto");
+        Run("create", _serviceName, "binPath=", $"\"{Environment.ProcessPath}\"", "start=", "auto");
         Run("description", _serviceName, _serviceDescription);
         StartService();
     }
