@@ -245,9 +245,9 @@ public class TcpKtProxyManager
             using var targetClient = new TcpClient();
             using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
 
-            // The target port always equals the local port, e.g. adapter:4742 forwards to
-            // host:4742.
-            var currentPort = key.LocalPort;
+            // Port 443 forwards to host:443, every other adapter port to the terminal's SICCT
+            // port, e.g. adapter:4743 forwards to host:4742.
+            var currentPort = key.LocalPort == 443 ? 443 : _standardKtPort;
             try
             {
                 // The connect gives up after 10 seconds or when the route or proxy is cancelled.

@@ -381,7 +381,7 @@ public class UdpKtProxyManager
                 if (_sendClients.TryGetValue(sendKey, out var senderClient))
                 {
                     int actualSendPort = ((IPEndPoint)senderClient.Client.LocalEndPoint!).Port;
-                    var sendBytes = ServicePackager.ChangeService(result.Buffer, route.LocalSendAdapterIp, (ushort)receiveEndPoint.Port);
+                    var sendBytes = ServicePackager.ChangeService(result.Buffer, route.LocalSendAdapterIp, (ushort)route.TargetEndPoint.Port);
 
                     await senderClient.SendAsync(sendBytes, sendBytes.Length, route.TargetEndPoint);
                     BRIRENEX.NetzProxy.Log.Info("UDP Proxy", $"Client request from {realEp} sent to target {route.TargetEndPoint} via {route.LocalSendAdapterIp}:{actualSendPort} (Ephemeral)");

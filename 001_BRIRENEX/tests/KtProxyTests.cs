@@ -7,7 +7,8 @@ namespace BRIRENEX.NetzProxy.Tests;
 
 /// <summary>
 /// Card terminal KT-T at 127.0.0.3 in subnet 127.0.0.0/24 (platformIp 127.0.0.1), mapped on the
-/// adapter address 127.0.0.2 port 4742 for the connector 127.0.0.4.
+/// adapter address 127.0.0.2 port 4743 for the connector 127.0.0.4. Every adapter port but 443
+/// reaches the terminal's SICCT port 4742.
 /// </summary>
 [Collection("ProxyLists")]
 public sealed class KtProxyTests : IDisposable
@@ -19,7 +20,7 @@ public sealed class KtProxyTests : IDisposable
     {
         ProxyCtList.Reset();
         ProxyCtList.AddorUpdate(new CardterminalBCResponse { sicctTerminalname = "KT-T", ipAddress = Terminal, tcpPort = 4742, subnet = "127.0.0.0/24" });
-        ProxyCtList.ChangeAdapter("KT-T", 0, new ProxyKt { adapter = "lo-test", adapterIpAddress = Adapter, adapterPort = 4742, konIpAddress = Konnektor });
+        ProxyCtList.ChangeAdapter("KT-T", 0, new ProxyKt { adapter = "lo-test", adapterIpAddress = Adapter, adapterPort = 4743, konIpAddress = Konnektor });
         _net.Serve(Terminal, 4742, 443);
     }
 
@@ -33,7 +34,7 @@ public sealed class KtProxyTests : IDisposable
         ProxyState.OnKtAdd("KT-T", Adapter);
         Assert.True(Mapping.activated);
 
-        var (client, line) = await Loopback.Connect(Konnektor, Adapter, 4742);
+        var (client, line) = await Loopback.Connect(Konnektor, Adapter, 4743);
         Assert.Equal($"{Terminal}:4742", line);
         await Loopback.Until(() => Mapping.tunnel);
         var (client443, line443) = await Loopback.Connect(Konnektor, Adapter, 443);
@@ -43,11 +44,11 @@ public sealed class KtProxyTests : IDisposable
         client443.Dispose();
         await Loopback.Until(() => !Mapping.tunnel && !Mapping.tunnel443);
 
-        Assert.Equal("", (await Loopback.Connect("127.0.0.9", Adapter, 4742)).line);
+        Assert.Equal("", (await Loopback.Connect("127.0.0.9", Adapter, 4743)).line);
 
         ProxyState.OnKtRemove("KT-T", null);
         Assert.False(Mapping.activated);
-        Assert.True(Loopback.Free(Adapter, 4742));
+        Assert.True(Loopback.Free(Adapter, 4743));
         Assert.True(Loopback.Free(Adapter, 443));
     }
 
@@ -59,7 +60,7 @@ public sealed class KtProxyTests : IDisposable
 
         using var konnektor = new UdpClient(new IPEndPoint(IPAddress.Parse(Konnektor), 0));
         var answerPort = (ushort)((IPEndPoint)konnektor.Client.LocalEndPoint!).Port;
-        await konnektor.SendAsync(ServicePackager.CreateServiceDiscovery(IPAddress.Parse(Konnektor), answerPort), new IPEndPoint(IPAddress.Parse(Adapter), 4742));
+        await konnektor.SendAsync(ServicePackager.CreateServiceDiscovery(IPAddress.Parse(Konnektor), answerPort), new IPEndPoint(IPAddress.Parse(Adapter), 4743));
 
         // The terminal sees the request rewritten to the platform address and answers there.
         var request = await terminal.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(5));
@@ -69,7 +70,7 @@ public sealed class KtProxyTests : IDisposable
 
         var answer = await konnektor.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(5));
         var kt = ServicePackager.AnalyzeServicePackage(answer.Buffer);
-        Assert.Equal((Adapter, 4742, "KT-T"), (kt.ipAddress, kt.localPort, kt.sicctTerminalname));
+        Assert.Equal((Adapter, 4743, "KT-T"), (kt.ipAddress, kt.localPort, kt.sicctTerminalname));
     }
 
     [Fact]
@@ -89,15 +90,15 @@ public sealed class KtProxyTests : IDisposable
         ProxyState.ChangeKtAdapter("lo-test", "127.0.0.12");
 
         Assert.Equal("127.0.0.12", Mapping.adapterIpAddress);
-        Assert.True(Loopback.Free(Adapter, 4742));
-        Assert.Equal($"{Terminal}:4742", (await Loopback.Connect(Konnektor, "127.0.0.12", 4742)).line);
+        Assert.True(Loopback.Free(Adapter, 4743));
+        Assert.Equal($"{Terminal}:4742", (await Loopback.Connect(Konnektor, "127.0.0.12", 4743)).line);
     }
 
     private static async Task<string> TryConnect()
     {
         try
         {
-            return (await Loopback.Connect(Konnektor, Adapter, 4742)).line;
+            return (await Loopback.Connect(Konnektor, Adapter, 4743)).line;
         }
         catch (SocketException)
         {
