@@ -8,12 +8,12 @@ namespace BRIRENEX.NetzProxy.Tests;
 [Collection("ProxyLists")]
 public class BoardingManagerTests
 {
-    public static BoardingManager Manager(string subnet = "127.0.0.0/24", string platformIp = "127.0.0.1") => new(new ConfigurationBuilder()
-        .AddInMemoryCollection(new Dictionary<string, string?>
+    public static BoardingManager Manager(params (string subnet, string platformIp)[] subnets) => new(new ConfigurationBuilder()
+        .AddInMemoryCollection((subnets.Length > 0 ? subnets : [("127.0.0.0/24", "127.0.0.1")]).SelectMany((s, i) => new Dictionary<string, string?>
         {
-            ["Kartenterminal:Subnetze:0:subnet"] = subnet,
-            ["Kartenterminal:Subnetze:0:platformIp"] = platformIp
-        }).Build());
+            [$"Kartenterminal:Subnetze:{i}:subnet"] = s.subnet,
+            [$"Kartenterminal:Subnetze:{i}:platformIp"] = s.platformIp
+        })).Build());
 
     /// <summary>
     /// Answers one discovery request on the subnet's broadcast address with an announcement, sent
@@ -57,9 +57,11 @@ public class BoardingManagerTests
     public async Task SubnetThatCannotBeSearchedIsSkipped()
     {
         ProxyCtList.Reset();
-        var manager = Manager("127.0.0.0/24", "keine-ip");
+        var manager = Manager(("127.0.1.0/24", "keine-ip"), ("127.0.0.0/24", "127.0.0.1"));
+        var answer = AnswerOnce("127.0.0.5", "KT-Zwei");
         await manager.SearchAsync(CancellationToken.None);
-        Assert.Empty(ProxyCtList.Get());
-        Assert.Contains(Log.GetLastLog("Error", 5), e => e.Log.Contains("127.0.0.0/24"));
+        await answer;
+        Assert.True(ProxyCtList.IsOnline("KT-Zwei"));
+        Assert.Contains(Log.GetLastLog("127.0.1.0", 10), e => e.Severity == "Error" && e.Log.Contains("127.0.1.0/24"));
     }
 }

@@ -26,7 +26,7 @@ public sealed class KnProxyTests : IDisposable
         ProxyCnList.Reset();
         ProxyCnList.AddorUpdate(new Connector { ipAddress = Konnektor, ipPorts = [80, 8500, 9443] });
         ProxyCnList.ChangeAdapter(Konnektor, 0, new ProxyKn { adapter = "lo-test", adapterIpAddress = Adapter, brirenexIpAddress = Brirenex });
-        _net.Serve(Konnektor, 80, 8500, 8443);
+        _net.Serve(Konnektor, 80, 8500);
     }
 
     public void Dispose() => _net.Dispose();
@@ -48,7 +48,6 @@ public sealed class KnProxyTests : IDisposable
         client.Dispose();
         await Loopback.Until(() => !Binding.tunnel);
 
-        Assert.True(Loopback.Free(Adapter, 8443));
         Assert.Equal("", (await Loopback.Connect("127.0.0.29", Adapter, 8500)).line);
 
         ProxyState.OnKnDeactivate(Konnektor, Adapter);

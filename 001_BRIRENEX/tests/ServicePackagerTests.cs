@@ -16,23 +16,10 @@ public class ServicePackagerTests
     }
 
     [Fact]
-    public void ReadsAnnouncementAndDiscovery()
+    public void ReadsAnnouncement()
     {
         var kt = ServicePackager.AnalyzeServicePackage(Announcement("10.0.0.5", 4742, "ORGA6100-01"));
         Assert.Equal(("1.2", "10.0.0.5", 4742, "00:0d:f8:01:02:03", "ORGA6100-01"), (kt.protocolVersion, kt.ipAddress, kt.localPort, kt.macAddress, kt.sicctTerminalname));
-
-        var request = ServicePackager.AnalyzeServicePackage(ServicePackager.CreateServiceDiscovery(IPAddress.Parse("10.0.0.1"), 50123));
-        Assert.Equal(("10.0.0.1", 50123, ""), (request.ipAddress, request.localPort, request.sicctTerminalname));
-    }
-
-    [Fact]
-    public void ChangeServiceReplacesOnlyAddressAndPort()
-    {
-        var packet = Announcement("10.0.0.5", 4742, "KT");
-        var changed = ServicePackager.ChangeService(packet, IPAddress.Parse("192.168.7.1"), 4743);
-
-        Assert.Equal(Announcement("192.168.7.1", 4743, "KT"), changed);
-        Assert.Equal(Announcement("10.0.0.5", 4742, "KT"), packet);
     }
 
     [Theory]

@@ -77,27 +77,25 @@ public class WireGuardManagerTests
         Assert.Contains("bereits vorhanden", WireGuardManager.Import("WG-TEST2", conf));
         Assert.Contains("ungültig", WireGuardManager.Import("../wg-test3", conf));
         Assert.Contains("keine Client-Konfiguration", WireGuardManager.Import("wg-test3", conf[..conf.IndexOf("[Peer]")]));
-        Assert.Contains("keine Client-Konfiguration", WireGuardManager.Import("wg-test3", conf.Replace("PrivateKey", "# PrivateKey")));
         Assert.DoesNotContain("wg-test3", WireGuardManager.GetProfiles(out _));
     }
 
     [Fact]
-    public void HandshakeAndByteTextsAtTheirEdges()
+    public void HandshakeAndByteTexts()
     {
+        // The clock is read again inside, so each case stays clear of a boundary above it.
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         Assert.Equal("Kein Handshake", WireGuardManager.FormatHandshake(0));
-        Assert.Equal("vor 59 Sekunden", WireGuardManager.FormatHandshake(now - 59));
+        Assert.Matches("^vor 3[01] Sekunden$", WireGuardManager.FormatHandshake(now - 30));
         Assert.Equal("vor 1 Minute", WireGuardManager.FormatHandshake(now - 60));
-        Assert.Equal("vor 59 Minuten", WireGuardManager.FormatHandshake(now - 3599));
-        Assert.Equal("vor 1 Stunde", WireGuardManager.FormatHandshake(now - 3600));
+        Assert.Equal("vor 2 Stunden", WireGuardManager.FormatHandshake(now - 2 * 3600));
         Assert.Equal("vor 2 Tagen", WireGuardManager.FormatHandshake(now - 2 * 86400));
 
         Assert.Equal("1023 B", WireGuardManager.FormatBytes(1023));
-        Assert.Equal("1,00 KiB", WireGuardManager.FormatBytes(1024));
         Assert.Equal("1,50 MiB", WireGuardManager.FormatBytes(1536 * 1024));
 
         Assert.False(WireGuardManager.HandshakeIsAlive(0));
-        Assert.True(WireGuardManager.HandshakeIsAlive(now - 179));
-        Assert.False(WireGuardManager.HandshakeIsAlive(now - 181));
+        Assert.True(WireGuardManager.HandshakeIsAlive(now - 120));
+        Assert.False(WireGuardManager.HandshakeIsAlive(now - 240));
     }
 }

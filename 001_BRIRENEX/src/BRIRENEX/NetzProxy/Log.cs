@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace BRIRENEX.NetzProxy;
 
 /// <summary>
@@ -46,7 +48,7 @@ public static class Log
     /// <summary>
     /// Die neuesten count Einträge, ältester zuerst. Filter: "Alle"; "TCP", "UDP", "WireGuard" in
     /// der Id; "Info", "Warning", "Error" als Schweregrad; sonst die IP eines Kartenterminals oder
-    /// Konnektors im Text.
+    /// Konnektors als ganze Adresse im Text (10.0.0.2 trifft 10.0.0.2:443, nicht 10.0.0.20).
     /// </summary>
     public static List<ProxyKartenterminalLog> GetLastLog(string filter, int count)
     {
@@ -55,7 +57,7 @@ public static class Log
             "Alle" => e => true,
             "TCP" or "UDP" or "WireGuard" => e => e.Id.Contains(filter),
             "Info" or "Warning" or "Error" => e => e.Severity == filter,
-            _ => e => e.Log.Contains(filter)
+            _ => e => Regex.IsMatch(e.Log, $@"(?<!\d){Regex.Escape(filter)}(?!\d)")
         };
         lock (_lock)
         {
