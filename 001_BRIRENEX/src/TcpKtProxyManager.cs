@@ -95,7 +95,7 @@ public class TcpKtProxyManager
                 // Adding the same adapter and port again replaces the earlier target for that key.
                 _routes[key] = target;
 
-                Log.Info("TCP KT Proxy", $"Route added: Adapter {adapterIp}:{port} -> {targetHost}:{port} (Allowed Client: {allowedClientIp ?? "Any"})");
+                Log.Info("TCP KT Proxy", $"Route added: Adapter {adapterIp}:{port} -> {targetHost}:{TargetPort(port)} (Allowed Client: {allowedClientIp ?? "Any"})");
 
                 if (_isRunning && _cts != null)
                 {
@@ -245,9 +245,7 @@ public class TcpKtProxyManager
             using var targetClient = new TcpClient();
             using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
 
-            // Port 443 forwards to host:443, every other adapter port to the terminal's SICCT
-            // port, e.g. adapter:4743 forwards to host:4742.
-            var currentPort = key.LocalPort == 443 ? 443 : _standardKtPort;
+            var currentPort = TargetPort(key.LocalPort);
             try
             {
                 // The connect gives up after 10 seconds or when the route or proxy is cancelled.
@@ -316,6 +314,12 @@ public class TcpKtProxyManager
             }
         }
     }
+
+    /// <summary>
+    /// Port 443 forwards to host:443, every other adapter port to the terminal's SICCT port,
+    /// e.g. adapter:4743 forwards to host:4742.
+    /// </summary>
+    private int TargetPort(int localPort) => localPort == 443 ? 443 : _standardKtPort;
 
     /// <summary>
     /// Records compare by value, which the dictionaries rely on for lookup by adapter and port.
