@@ -156,11 +156,11 @@ public class Program
 
             builder.Services.AddHostedService<AdapterMonitorWorker>();
 
-            var app = builder.Build();
-            if (app.Environment.IsProduction())
+            if (builder.Environment.IsProduction())
             {
                 builder.WebHost.UseUrls("http://localhost:1506");
             }
+            var app = builder.Build();
             
 
             // Configure the HTTP request pipeline.

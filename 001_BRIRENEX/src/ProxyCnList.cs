@@ -35,11 +35,12 @@ public class ProxyCnList
     }
     /// <summary>
     /// The previous list is emptied before being replaced, so lists returned earlier by Get become
-    /// empty; nothing is stored.
+    /// empty; the live list itself, sorted in place and handed back, is kept. Nothing is stored.
     /// </summary>
     public static void SortCardTerminalList(List<ProxyCn> ProxyCnList)
     {
-        _konnektorListe.Clear();
+        if (!ReferenceEquals(_konnektorListe, ProxyCnList))
+            _konnektorListe.Clear();
         _konnektorListe = ProxyCnList;
     }
     public static List<string> GetSelectedConnectors()
@@ -226,11 +227,12 @@ public class ProxyCnList
                 var text = File.ReadAllText(configFile);
                 _list = System.Text.Json.JsonSerializer.Deserialize<List<ProxyCn>>(text);
                 // Online and tunnel flags are never trusted from disk, so every entry starts
-                // offline and untunnelled after a restart.
+                // offline and untunnelled after a restart. An entry stored without bindings gets an
+                // empty binding list.
                 foreach (var item in _list)
                 {
                     item.Cn.online = false;
-                    foreach (var proxy in item.Proxy)
+                    foreach (var proxy in item.Proxy ??= new List<ProxyKn>())
                     {
                         proxy.tunnel = false;
                     }

@@ -29,10 +29,12 @@ public class ProxyCtList
 
     /// <summary>
     /// Replaces the list without writing it. The new order is saved by the next call that stores.
+    /// The live list from Get, sorted in place and handed back, is kept as it is.
     /// </summary>
     public static void SortCardTerminalList(List<ProxyCt> proxyCtList)
     {
-        _kartenterminalListe.Clear();
+        if (!ReferenceEquals(_kartenterminalListe, proxyCtList))
+            _kartenterminalListe.Clear();
         _kartenterminalListe = proxyCtList;
     }
 
@@ -308,11 +310,11 @@ public class ProxyCtList
 
                 _kartenterminalListe = JsonSerializer.Deserialize<List<ProxyCt>>(s);
                 // Online and tunnel state describe the running process, so they are cleared after
-                // loading.
+                // loading. An entry stored without mappings gets an empty mapping list.
                 foreach(var l in _kartenterminalListe)
                 {
                     l.Ct.online = false;
-                    foreach(var p in l.Proxy)
+                    foreach(var p in l.Proxy ??= new List<ProxyKt>())
                     {
                         p.tunnel = false;
                         p.tunnel443= false;

@@ -208,7 +208,7 @@ public partial class TcpKnProxyManager
         foreach (var group in grouped)
         {
             var ports = group.Select(g => g.Key.LocalPort).ToArray();
-            yield return (group.Key.LocalIp.ToString(), ports, group.Key.TargetHost);
+            yield return (group.Key.TargetHost, ports, group.Key.LocalIp.ToString());
         }
     }
     #endregion

@@ -99,6 +99,8 @@ public partial class TcpKnProxyManager
             using var outgoingClient = new TcpClient();
             // Linkt den Kill-Switch dieser spezifischen Verbindung mit dem globalen Abbruch
             using var directionCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            // Set once the tunnel is recorded, so the finally block records its end on every exit.
+            var tunnelRecorded = false;
             try
             {
                 var targethost = target.TargetHost;
@@ -116,6 +118,7 @@ public partial class TcpKnProxyManager
 
                 Log.Info("TCP Kon Proxy", $"TCP Tunnel established: Client {remoteIpEndpoint} -> Adapter {key.LocalAdapterIp}:{key.LocalPort} -> Target {targethost}:{targetport}");
                 ProxyCnList.ConnectBrirenex(target.TargetHost, remoteIpEndpoint.Address.ToString(), key.LocalAdapterIp.ToString(), true);
+                tunnelRecorded = true;
                 NotifyStateChanged();
                 using var clientStream = incomingClient.GetStream();
                 using var targetStream = outgoingClient.GetStream();
@@ -151,15 +154,20 @@ public partial class TcpKnProxyManager
                         try { await Task.WhenAll(toTarget, toClient); } catch { /* Wird ignoriert weil normaler Abbruch */ }
                     }
                 }
-
-                Log.Info("TCP Kon Proxy", $"TCP Tunnel detached for Adapter {key.LocalAdapterIp}:{key.LocalPort} -> Target {targethost}:{targetport}");
-                ProxyCnList.ConnectBrirenex(target.TargetHost, remoteIpEndpoint.Address.ToString(), key.LocalAdapterIp.ToString(), false);
-                NotifyStateChanged();
             }
             catch (Exception ex) when (!ct.IsCancellationRequested)
             {
                 // Logging nur, wenn der Proxy nicht manuell über den globalen Cancel gestoppt wurde
                 Log.Error("TCP Kon Proxy", $"Error forwarding (Adapter {key.LocalAdapterIp}, Port {key.LocalPort}): {ex.Message}");
+            }
+            finally
+            {
+                if (tunnelRecorded)
+                {
+                    Log.Info("TCP Kon Proxy", $"TCP Tunnel detached for Adapter {key.LocalAdapterIp}:{key.LocalPort} -> Target {target.TargetHost}:{key.LocalPort}");
+                    ProxyCnList.ConnectBrirenex(target.TargetHost, remoteIpEndpoint.Address.ToString(), key.LocalAdapterIp.ToString(), false);
+                    NotifyStateChanged();
+                }
             }
         }
     }

@@ -121,16 +121,12 @@ public class TcpKtProxyManager
 
             if (keysToRemove.Count > 0)
             {
-                // Keys found here were all added with this target host, and cancelling its token
-                // ends their listeners and any tunnels opened through them.
-                if (_routes.TryGetValue(keysToRemove[0], out var armOrSet))
-                {
-                    armOrSet.RouteCts.Cancel();
-                }
-
                 foreach (var key in keysToRemove)
                 {
-                    _routes.TryRemove(key, out _);
+                    // Each key's token is cancelled, since keys added in separate AddRoute calls
+                    // have their own; this ends their listeners and the tunnels opened through them.
+                    if (_routes.TryRemove(key, out var armOrSet))
+                        armOrSet.RouteCts.Cancel();
                     if (_activeListeners.TryRemove(key, out var listener))
                     {
                         listener.Stop();
@@ -275,8 +271,8 @@ public class TcpKtProxyManager
                 try
                 {
                     // Returns once either direction ends, whether the peer closed or the copy
-                    // failed.
-                    await Task.WhenAny(clientToTarget, targetToClient);
+                    // failed; a failed direction's error is kept for the log.
+                    firstException = (await Task.WhenAny(clientToTarget, targetToClient)).Exception?.InnerException;
                 }
                 catch (Exception anyEx) { firstException = anyEx; }
 

@@ -71,6 +71,10 @@ public class UdpKtProxyManager
         // and Stop.
         lock (_lock)
         {
+            // Eine andere Route auf diesem Eingang wird samt ihren Sockets zuerst entfernt
+            if (_routes.TryGetValue(receiveEp, out var oldConfig) && oldConfig != config)
+                RemoveRoute(receiveAdapterIp, receiveAdapterPort);
+
             // Route für die individuelle Eingangsadresse/Port-Kombination speichern
             _routes[receiveEp] = config;
 

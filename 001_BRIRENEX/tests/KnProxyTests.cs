@@ -38,6 +38,8 @@ public sealed class KnProxyTests : IDisposable
     {
         ProxyState.OnKnActivate(Konnektor, null);
         Assert.True(Binding.activated);
+        var route = _net.TcpKn.GetRoutes().Single();
+        Assert.Equal((Konnektor, Adapter), (route.TargetHost, route.SourceAdapter));
         Binding.brirenexIpAddress = null;
 
         Assert.Equal($"{Konnektor}:80", (await Loopback.Connect(Brirenex, Adapter, 80)).line);
@@ -89,6 +91,14 @@ public sealed class KnProxyTests : IDisposable
     {
         await using var connector = await TlsConnector();
         ProxyState.OnKnActivate(Konnektor, Adapter);
+
+        // A client that leaves before the TLS handshake ends its tunnel too.
+        using (var early = new System.Net.Sockets.TcpClient(new IPEndPoint(IPAddress.Parse(Brirenex), 0)))
+        {
+            await early.ConnectAsync(IPAddress.Parse(Adapter), 9443);
+            await Loopback.Until(() => Binding.tunnel);
+        }
+        await Loopback.Until(() => !Binding.tunnel);
 
         using var tcp = new System.Net.Sockets.TcpClient(new IPEndPoint(IPAddress.Parse(Brirenex), 0));
         await tcp.ConnectAsync(IPAddress.Parse(Adapter), 9443);

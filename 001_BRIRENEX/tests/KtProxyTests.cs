@@ -94,6 +94,19 @@ public sealed class KtProxyTests : IDisposable
         Assert.Equal($"{Terminal}:4742", (await Loopback.Connect(Konnektor, "127.0.0.12", 4743)).line);
     }
 
+    [Fact]
+    public async Task RemovingTheRouteEndsTheTunnelsOfEveryPortAddedForIt()
+    {
+        _net.TcpKt.AddRoute(Adapter, Terminal, [4743]);
+        _net.TcpKt.AddRoute(Adapter, Terminal, [4744]);
+        using var first = (await Loopback.Connect(Konnektor, Adapter, 4743)).client;
+        using var second = (await Loopback.Connect(Konnektor, Adapter, 4744)).client;
+
+        _net.TcpKt.RemoveRoute(Adapter, Terminal);
+        foreach (var client in new[] { first, second })
+            Assert.Equal(0, await client.GetStream().ReadAsync(new byte[1]).AsTask().WaitAsync(TimeSpan.FromSeconds(5)));
+    }
+
     private static async Task<string> TryConnect()
     {
         try

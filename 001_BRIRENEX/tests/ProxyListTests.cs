@@ -76,6 +76,37 @@ public class ProxyListTests
     }
 
     [Fact]
+    public void EntriesStoredWithoutMappingsLoadOfflineWithEmptyLists()
+    {
+        var folder = environment.getStdDirectory();
+        File.WriteAllText(Path.Combine(folder, "BRIRENEX.NetzKtProxy.list"),
+            """[{"Ct":{"sicctTerminalname":"KT1","online":true},"Proxy":null},{"Ct":{"sicctTerminalname":"KT2","online":true},"Proxy":[]}]""");
+        File.WriteAllText(Path.Combine(folder, "BRIRENEX.NetzConProxy.list"),
+            """[{"Cn":{"ipAddress":"10.0.1.1","online":true},"Proxy":null},{"Cn":{"ipAddress":"10.0.1.2","online":true},"Proxy":[]}]""");
+
+        Assert.All(ProxyCtList.Fetch(), k => Assert.Equal((false, 0), (k.Ct.online, k.Proxy.Count)));
+        Assert.All(ProxyCnList.Fetch(), k => Assert.Equal((false, 0), (k.Cn.online, k.Proxy.Count)));
+    }
+
+    [Fact]
+    public void LiveListsSortedInPlaceAndHandedBackKeepTheirEntries()
+    {
+        ProxyCtList.AddorUpdate(Kt("KT1", "10.0.0.5"));
+        ProxyCtList.AddorUpdate(Kt("KT2", "10.0.0.6"));
+        var kts = ProxyCtList.Get();
+        kts.Reverse();
+        ProxyCtList.SortCardTerminalList(kts);
+        Assert.Equal(["KT2", "KT1"], ProxyCtList.Get().Select(k => k.Ct.sicctTerminalname));
+
+        ProxyCnList.AddorUpdate(new Connector { ipAddress = "10.0.1.1", ipPorts = [80] });
+        ProxyCnList.AddorUpdate(new Connector { ipAddress = "10.0.1.2", ipPorts = [80] });
+        var kns = ProxyCnList.Get();
+        kns.Reverse();
+        ProxyCnList.SortCardTerminalList(kns);
+        Assert.Equal(["10.0.1.2", "10.0.1.1"], ProxyCnList.GetSelectedConnectors());
+    }
+
+    [Fact]
     public void ConnectorIsAddedOnceAndUpdatedAfterwards()
     {
         Assert.True(ProxyCnList.AddorUpdate(new Connector { ipAddress = "10.0.1.1", ipPorts = [80] }));

@@ -11,10 +11,12 @@ public class WireGuardConfigParserTests
         Address = 10.8.0.2/24
         MTU = 1420
         Table = off
+        PostUp = ip route add 10.9.0.0/24 dev %i; ip route add 10.10.0.0/24 dev %i
 
         [Peer]
         PublicKey = "cHVibGlja2V5cHVibGlja2V5cHVibGlja2V5cHViMDA="
-        AllowedIPs = 10.8.0.0/24, 192.168.1.0/24 ; Netze
+        AllowedIPs = 10.8.0.0/24, 192.168.1.0/24 # Netze
+        AllowedIPs = 10.9.0.0/24
         Endpoint = vpn.example:51820
         PersistentKeepalive = 25
 
@@ -29,7 +31,7 @@ public class WireGuardConfigParserTests
         Assert.Equal("cHJpdmF0ZWtleXByaXZhdGVrZXlwcml2YXRla2V5MDA=", details.PrivateKey);
         Assert.Equal(("10.8.0.2/24", 1420), (details.Address, details.MTU));
         Assert.Equal("cHVibGlja2V5cHVibGlja2V5cHVibGlja2V5cHViMDA=", details.PublicKey);
-        Assert.Equal(["10.8.0.0/24", "192.168.1.0/24"], details.AllowedIPs);
+        Assert.Equal(["10.8.0.0/24", "192.168.1.0/24", "10.9.0.0/24"], details.AllowedIPs);
         Assert.Equal(("vpn.example:51820", 25), (details.Endpoint, details.PersistentKeepalive));
         Assert.Equal("off", details.ExtraInterfaceFields["table"]);
         Assert.Equal(2, WireGuardConfigParser.ParsePerPeer(Conf).Count);
@@ -44,6 +46,7 @@ public class WireGuardConfigParserTests
             (again.PrivateKey, again.Address, again.MTU, again.PublicKey, again.Endpoint, again.PersistentKeepalive));
         Assert.Equal(details.AllowedIPs, again.AllowedIPs);
         Assert.Equal("off", again.ExtraInterfaceFields["Table"]);
+        Assert.Equal("ip route add 10.9.0.0/24 dev %i; ip route add 10.10.0.0/24 dev %i", again.ExtraInterfaceFields["PostUp"]);
     }
 
     [Fact]

@@ -257,10 +257,12 @@ namespace BRIRENEX.NetzProxy.Installer
 
             using (var process = Process.Start(psi))
             {
+                // Standard error is read alongside, so a full error pipe cannot block the command.
+                var errorText = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
                 _Log.Log($"{output}");
 
-                string error = process.StandardError.ReadToEnd();
+                string error = errorText.Result;
                 process.WaitForExit();
 
                 if (process.ExitCode != 0)

@@ -307,23 +307,8 @@ public static class WireGuardConfigParser
 
     private static string EntferneInlineKommentar(string wert)
     {
-        // Prüfe auf Kommentarzeichen nach Wert
-        var indexRaute = wert.IndexOf('#');
-        var indexSemikolon = wert.IndexOf(';');
-
-        var kommentarIndex = -1;
-        if (indexRaute >= 0 && indexSemikolon >= 0)
-        {
-            kommentarIndex = Math.Min(indexRaute, indexSemikolon);
-        }
-        else if (indexRaute >= 0)
-        {
-            kommentarIndex = indexRaute;
-        }
-        else if (indexSemikolon >= 0)
-        {
-            kommentarIndex = indexSemikolon;
-        }
+        // Prüfe auf Kommentarzeichen nach Wert: nur '#', denn ';' trennt z.B. in PostUp Befehle
+        var kommentarIndex = wert.IndexOf('#');
 
         if (kommentarIndex >= 0)
         {
@@ -408,12 +393,12 @@ public static class WireGuardConfigParser
     {
         var key = schluessel.ToLowerInvariant();
         // Known peer keys are stored in lower case, and even empty values are kept. A repeated key
-        // in one block keeps the last value.
+        // in one block keeps the last value, except AllowedIPs, whose lines add up.
         if (key == "publickey" || key == "presharedkey" || key == "allowedips" ||
             key == "endpoint" || key == "persistentkeepalive")
         {
             // Nur bekannte Schlüssel ins Hauptdictionary ablegen
-            peerFelder[key] = wert;
+            peerFelder[key] = key == "allowedips" && peerFelder.TryGetValue(key, out var bisher) ? bisher + "," + wert : wert;
         }
         else
         {

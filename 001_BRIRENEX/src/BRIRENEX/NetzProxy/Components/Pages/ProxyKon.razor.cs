@@ -11,7 +11,7 @@ namespace BRIRENEX.NetzProxy.Components.Pages;
 #nullable disable
 
 [Route("/ProxyKon")]
-public partial class ProxyKon : ComponentBase
+public partial class ProxyKon : ComponentBase, IDisposable
 {
 
     #region Services
@@ -63,6 +63,12 @@ public partial class ProxyKon : ComponentBase
 
         tcpProxyManager.OnChange += OnStatusChange;
         networkIpManager.OnChange += OnStatusChange;
+    }
+
+    public void Dispose()
+    {
+        tcpProxyManager.OnChange -= OnStatusChange;
+        networkIpManager.OnChange -= OnStatusChange;
     }
 
     private void OnStatusChange()
@@ -209,9 +215,8 @@ public partial class ProxyKon : ComponentBase
     {
         var proxy = fkns.Where(k => k.Cn.ipAddress == datasetMarked.First()).FirstOrDefault();
         konnektorIp = proxy.Cn.ipAddress;
-        // checkedPorts now refers to the same list as proxy.Cn.ipPorts, so port toggles change
-        // that list even before the change is submitted.
-        checkedPorts = proxy.Cn.ipPorts;
+        // The dialog toggles a copy, so the connector's ports change only on submit.
+        checkedPorts = new List<int>(proxy.Cn.ipPorts);
         online = proxy.Cn.online ?? false;
 
         ModalChangeDialog.Open("modal-dialog-scrollable");
@@ -358,7 +363,7 @@ public partial class ProxyKon : ComponentBase
 
                 await Task.Delay(1000);
 
-                ProxyState.OnKnActivate(konnektorIp, null);
+                ProxyState.OnKnActivate(konnektorIp, prox.adapterIpAddress);
             }
         }
     }

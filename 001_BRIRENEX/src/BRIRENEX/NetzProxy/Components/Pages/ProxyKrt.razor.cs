@@ -13,7 +13,7 @@ namespace BRIRENEX.NetzProxy.Components.Pages
 {
     [Route("/ProxyKrt")]
     [Route("/")]
-    public class ProxyKrt : ComponentBase
+    public class ProxyKrt : ComponentBase, IDisposable
     {
 
         #region Props
@@ -441,7 +441,7 @@ namespace BRIRENEX.NetzProxy.Components.Pages
         #region Init
         /// <summary>
         /// fkts is loaded, and the adapter list is built from the subnets' platform IPs. The three
-        /// OnChange subscriptions reload the table on later changes.
+        /// OnChange subscriptions reload the table on later changes until Dispose removes them.
         /// </summary>
         protected override async Task OnInitializedAsync()
         {
@@ -455,6 +455,12 @@ namespace BRIRENEX.NetzProxy.Components.Pages
 
             tcpProxyManager.OnChange += OnNCMChange;
             udpProxyManager.OnChange += OnNCMChange;
+        }
+        public void Dispose()
+        {
+            boardingManager.OnChange -= OnNCMChange;
+            tcpProxyManager.OnChange -= OnNCMChange;
+            udpProxyManager.OnChange -= OnNCMChange;
         }
         /// <summary>
         /// Change events may arrive off the renderer's context, so the reload and re-render go
@@ -808,7 +814,7 @@ namespace BRIRENEX.NetzProxy.Components.Pages
             {
                 foreach (var proxys in kt.Proxy)
                 {
-                    output += $"{kt.Ct.sicctTerminalname};{kt.Ct.ipAddress};{kt.Ct.tcpPort};{proxys.adapter};{proxys.adapterDescription};{proxys.adapterIpAddress};{proxys.adapterPort};{proxys.konIpAddress};{(proxys.tunnel ? "Aktiv" : "Nicht aktiv")};{(proxys.activated ? "Aktiviert" : "Deaktiviert")}";
+                    output += $"{kt.Ct.sicctTerminalname};{kt.Ct.ipAddress};{kt.Ct.tcpPort};{proxys.adapter};{proxys.adapterDescription};{proxys.adapterIpAddress};{proxys.adapterPort};{proxys.konIpAddress};{(proxys.tunnel || proxys.tunnel443 ? "Aktiv" : "Nicht aktiv")};{(proxys.activated ? "Aktiviert" : "Deaktiviert")}";
                     if (kt != fkts.Last() || proxys != kt.Proxy.Last())
                            output += Environment.NewLine;
                 }
