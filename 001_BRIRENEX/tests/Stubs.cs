@@ -1,4 +1,4 @@
-using System.Diagnostics;
+using BRIRENEX.NetzProxy.Services;
 
 namespace BRIRENEX.NetzProxy.Tests;
 
@@ -36,21 +36,13 @@ public static class Stubs
         Run(["setpriv", "--reuid=65534", "--regid=65534", "--clear-groups"], arguments);
 
     /// <summary>
-    /// Runs the built BRIRENEX.NetzProxy with the arguments; returns exit code and output.
+    /// Runs the built BRIRENEX.NetzProxy with the arguments, through the program's own process
+    /// runner; returns exit code and output.
     /// </summary>
     private static (int exitCode, string output) Run(string[] prefix, string[] arguments)
     {
         Use();
-        var command = prefix.Concat(["dotnet", Path.Combine(AppContext.BaseDirectory, "BRIRENEX.NetzProxy.dll")]).ToList();
-        var psi = new ProcessStartInfo(command[0]) { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.GetTempPath() };
-        foreach (var part in command.Skip(1))
-            psi.ArgumentList.Add(part);
-        foreach (var argument in arguments)
-            psi.ArgumentList.Add(argument);
-        using var process = Process.Start(psi)!;
-        var error = process.StandardError.ReadToEndAsync();
-        var output = process.StandardOutput.ReadToEnd() + error.Result;
-        process.WaitForExit();
-        return (process.ExitCode, output);
+        string[] command = [.. prefix, "dotnet", Path.Combine(AppContext.BaseDirectory, "BRIRENEX.NetzProxy.dll"), .. arguments];
+        return ServiceInstaller.RunProgram(command[0], command[1..]);
     }
 }
