@@ -78,7 +78,7 @@ public class TcpKtProxyManager
         var adapterIp = IPAddress.Parse(localAdapterIp);
         // Null or empty ports fall back to 443 and 4742, giving one key per port for the same
         // adapter.
-        var effectivePorts = (localPorts != null && localPorts.Length > 0) ? localPorts : new[] { 443, 4742 };
+        var effectivePorts = (localPorts != null && localPorts.Length > 0) ? localPorts : new[] { 443, _standardKtPort };
         // Null or empty means any client address is accepted.
         var allowedIp = string.IsNullOrEmpty(allowedClientIp) ? null : IPAddress.Parse(allowedClientIp);
 
