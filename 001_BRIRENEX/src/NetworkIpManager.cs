@@ -36,7 +36,7 @@ public class NetworkIpManager
     {
 
 
-        var removed = _ipAddresses.TryRemove(ipAddress,out var e);
+        var removed = _ipAddresses.TryRemove(ipAddress,out _);
         if (removed)
         {
             BRIRENEX.NetzProxy.Log.Info("IP Manager", "IP-Adresse entfernt: " + ipAddress);

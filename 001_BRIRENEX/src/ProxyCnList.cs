@@ -118,7 +118,6 @@ public class ProxyCnList
         }
         else
         {
-            var content = _konnektorListe.Where(k => k.Cn.ipAddress == Cn.ipAddress).First();
             _konnektorListe.Where(k => k.Cn.ipAddress == Cn.ipAddress).Select(k => k.Cn = Cn).FirstOrDefault();
         }
         Store();
@@ -133,11 +132,11 @@ public class ProxyCnList
     public static void ConnectKon(string ipAddress)
     {
         // The online flag is not stored and is reset on reload.
-        var content = _konnektorListe.Where(k => k.Cn.ipAddress == ipAddress).Select(k => k.Cn.online=true).FirstOrDefault();
+        _konnektorListe.Where(k => k.Cn.ipAddress == ipAddress).Select(k => k.Cn.online=true).FirstOrDefault();
     }
     public static void DisconnectKon(string ipAddress)
     {
-        var content = _konnektorListe.Where(k => k.Cn.ipAddress == ipAddress).Select(k => k.Cn.online = false).FirstOrDefault();
+        _konnektorListe.Where(k => k.Cn.ipAddress == ipAddress).Select(k => k.Cn.online = false).FirstOrDefault();
     }
     public static void ConnectBrirenex(string konIpAddress,string brirenexIpAddress, string adapterIp, bool? tunnel = null)
     {

@@ -155,11 +155,11 @@ public class ProxyCtList
     /// </summary>
     public static void ConnectCt(string deviceName)
     {
-        var online = _kartenterminalListe.Where(k => k.Ct.sicctTerminalname == deviceName).Select(k => k.Ct.online = true).FirstOrDefault();
+        _kartenterminalListe.Where(k => k.Ct.sicctTerminalname == deviceName).Select(k => k.Ct.online = true).FirstOrDefault();
     }
     public static void DisconnectCt(string deviceName)
     {
-        var online = _kartenterminalListe.Where(k => k.Ct.sicctTerminalname == deviceName).Select(k => k.Ct.online = false).FirstOrDefault();
+        _kartenterminalListe.Where(k => k.Ct.sicctTerminalname == deviceName).Select(k => k.Ct.online = false).FirstOrDefault();
 
     }
 
